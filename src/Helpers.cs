@@ -236,13 +236,12 @@ namespace LormeDor.Plugin.Front.FBR
                     newItem.RefUSIN = null;
                     items.Add(newItem);
 
-                    // Each modifier becomes its own line. Its discount is looked up by the parent
-                    // item's id, so the parent's discount is repeated on every modifier.
+                    // Each modifier becomes its own line, with its own discount.
                     foreach (var modifier in product.AssignedModifiers.Where(x => !x.Deleted))
                     {
                         Item newMod = new Item()
                         {
-                            Discount = discountSumByItemId.TryGetValue(item.Id, out var modDiscount) ? modDiscount : 0
+                            Discount = discountSumByItemId.TryGetValue(modifier.Id, out var modDiscount) ? modDiscount : 0
                         };
 
                         newMod.ItemCode = modifier.Id.ToString();
@@ -297,7 +296,7 @@ namespace LormeDor.Plugin.Front.FBR
                         }
 
                         newMod.FurtherTax = 0;
-                        // Unlike the parent item, modifiers never get InvoiceType set.
+                        newMod.InvoiceType = 1;
                         newMod.RefUSIN = null;
                         items.Add(newMod);
                     }
