@@ -61,8 +61,9 @@ namespace Resto.Front.Api.Host
 
         void Write(string level, string message)
         {
-            LogLines.Enqueue(level + " " + message);
-            Console.WriteLine(level + " " + message);
+            var line = level + " " + message;
+            LogLines.Enqueue(line);
+            Console.WriteLine(line);
         }
 
         public IOrder GetOrderById(Guid orderId) => _orders[orderId];
