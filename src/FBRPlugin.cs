@@ -11,6 +11,7 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Framework.Common.Print.Tags.Xml;
 using Resto.Front.Api.Extensions;
 using Resto.Front.Api.Data.Organization.Sections;
+using LormeDor.Plugin.Front.FBR.Properties;
 
 namespace LormeDor.Plugin.Front.FBR
 {
@@ -61,7 +62,7 @@ namespace LormeDor.Plugin.Front.FBR
                 // TryGetOrderById may give null; the Tables access below then throws and the
                 // receipt prints without the block.
                 var order = PluginContext.Operations.TryGetOrderById(guid);
-                PluginContext.Operations.AuthenticateByPin("<ADMIN_PIN>");
+                PluginContext.Operations.AuthenticateByPin(AppSettings.Default.AdminPin);
                 var tableId = order.Tables.FirstOrDefault()?.Id;
 
                 var doc = new XElement("doc");

@@ -336,9 +336,7 @@ namespace LormeDor.Plugin.Front.FBR
                 #endregion debug logging to see order prices from iiko
 
                 var client = new HttpClient();
-                // This call uses a fixed token, not the configured AppSettings.Default.Token used
-                // for the probe.
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "<FBR_API_TOKEN>");
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AppSettings.Default.Token ?? "");
                 var content = new StringContent(JsonConvert.SerializeObject(invoiceObj), System.Text.Encoding.UTF8, "application/json");
                 var response = new HttpResponseMessage();
 
@@ -387,7 +385,7 @@ namespace LormeDor.Plugin.Front.FBR
                     // The order is fetched again on each attempt so the write is made against its
                     // current version.
                     order = PluginContext.Operations.GetOrderById(order.Id);
-                    PluginContext.Operations.AddOrderExternalData("srb_invoice", invoiceNumber, order, PluginContext.Operations.AuthenticateByPin("<ADMIN_PIN>"));
+                    PluginContext.Operations.AddOrderExternalData("srb_invoice", invoiceNumber, order, PluginContext.Operations.AuthenticateByPin(AppSettings.Default.AdminPin));
                     PluginContext.Log.Info($"Invoice {invoiceNumber} successfully attached to order {order.Id} on attempt {attempt}");
                     break;
                 }

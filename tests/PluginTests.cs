@@ -20,9 +20,9 @@ using Xunit;
 namespace LormeDor.Plugin.Front.FBR.Tests
 {
     /// <summary>
-    /// Joins the plugin as the host does: the host stand-in with its own data folder, the fiscal
-    /// stand-in on a free loopback port, fresh settings, and a new FBRPlugin subscribed to cash
-    /// cheque printing.
+    /// Joins the plugin as the host does: the host stand-in with its own data folder and PIN, the
+    /// fiscal stand-in on a free loopback port with its token, fresh settings that name both, and a
+    /// new FBRPlugin subscribed to cash cheque printing.
     /// </summary>
     public abstract class PluginFixture : IDisposable
     {
@@ -33,12 +33,14 @@ namespace LormeDor.Plugin.Front.FBR.Tests
 
         protected PluginFixture()
         {
-            Host = new PluginHost(DataFolder);
+            Host = new PluginHost(DataFolder) { Pin = "1234" };
             var address = "http://127.0.0.1:" + FreePort();
-            Fiscal = new FiscalServer(address);
+            Fiscal = new FiscalServer(address, "test-token");
             Fiscal.Start();
             AppSettings.Default.Reload();
             AppSettings.Default.urlEndPoint = address;
+            AppSettings.Default.Token = "test-token";
+            AppSettings.Default.AdminPin = Host.Pin;
             Plugin = new FBRPlugin();
         }
 

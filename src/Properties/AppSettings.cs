@@ -122,5 +122,16 @@ namespace LormeDor.Plugin.Front.FBR.Properties {
                 this["BuyerPhoneNumber"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<ADMIN_PIN>")]
+        public string AdminPin {
+            get {
+                return ((string)(this["AdminPin"]));
+            }
+            set {
+                this["AdminPin"] = value;
+            }
+        }
     }
 }

@@ -14,14 +14,17 @@ namespace FiscalService
     public sealed class FiscalServer : IDisposable
     {
         readonly HttpListener _listener = new HttpListener();
+        readonly string _token;
         int _sequence;
 
         /// <summary>
-        /// Listens on the given address, e.g. http://localhost:8524/.
+        /// Listens on the given address, e.g. http://localhost:8524/. Given a token, it answers 401
+        /// to any request without that bearer token.
         /// </summary>
-        public FiscalServer(string address)
+        public FiscalServer(string address, string token = null)
         {
             _listener.Prefixes.Add(address.TrimEnd('/') + "/");
+            _token = token;
         }
 
         public void Start()
@@ -46,6 +49,7 @@ namespace FiscalService
 
                 var request = context.Request;
                 var (status, body) =
+                    _token != null && request.Headers["Authorization"] != "Bearer " + _token ? (401, "Unauthorized") :
                     request.HttpMethod == "GET" && request.Url.AbsolutePath == "/api/IMSFiscal/Get" ? (200, "OK") :
                     request.HttpMethod == "POST" && request.Url.AbsolutePath == "/api/IMSFiscal/GetInvoiceNumberByModel"
                         ? IssueInvoiceNumber(new StreamReader(request.InputStream).ReadToEnd())

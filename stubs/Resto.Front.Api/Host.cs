@@ -29,6 +29,11 @@ namespace Resto.Front.Api.Host
             PluginContext.Integration = this;
         }
 
+        /// <summary>
+        /// The PIN that AuthenticateByPin accepts; null accepts any.
+        /// </summary>
+        public string Pin { get; set; }
+
         public ConcurrentDictionary<(Guid OrderId, string Key), string> ExternalData { get; } = new ConcurrentDictionary<(Guid, string), string>();
         public ConcurrentQueue<string> Notifications { get; } = new ConcurrentQueue<string>();
         public ConcurrentQueue<string> LogLines { get; } = new ConcurrentQueue<string>();
@@ -68,7 +73,7 @@ namespace Resto.Front.Api.Host
 
         public IOrder GetOrderById(Guid orderId) => _orders[orderId];
 
-        public ICredentials AuthenticateByPin(string pin) => new Credentials();
+        public ICredentials AuthenticateByPin(string pin) => Pin == null || pin == Pin ? new Credentials() : throw new UnauthorizedAccessException("Unknown PIN");
 
         public IReadOnlyList<IAppliedDiscount> GetOrderAppliedDiscounts(IOrder order) => _orders[order.Id].Discounts;
 
