@@ -338,9 +338,7 @@ namespace LormeDor.Plugin.Front.FBR
                 var client = new HttpClient();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AppSettings.Default.Token ?? "");
                 var content = new StringContent(JsonConvert.SerializeObject(invoiceObj), System.Text.Encoding.UTF8, "application/json");
-                var response = new HttpResponseMessage();
-
-                response =
+                var response =
                     client.PostAsync(
                             AppSettings.Default.urlEndPoint + "/api/IMSFiscal/GetInvoiceNumberByModel", content)
                         .Result;
